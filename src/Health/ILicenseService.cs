@@ -17,7 +17,7 @@ public interface ILicenseService
     List<InterfaceLicenseStatus> GetAllStatuses(string installationId);
 
     /// <summary>Importa un archivo de licencia.</summary>
-    (bool success, string message) ImportLicense(string licenseFileContent);
+    (bool Success, string Message) ImportLicense(string licenseFileContent);
 
     /// <summary>Crea una licencia de desarrollo.</summary>
     void CreateDevelopmentLicense(string installationId, string analyzerAlias, string analyzerType, int daysValid = 365);

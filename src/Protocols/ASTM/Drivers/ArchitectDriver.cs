@@ -207,9 +207,9 @@ public class ArchitectDriver : IAstmDriver
             // Homologar
             var homologated = await _middlewareRepo.HomologateAsync(
                 analyzerType:  _config.AnalyzerType,
-                aliasName:     _config.AnalyzerAlias,
-                physicalCode:  testCode,
-                rawValue:      rawResultValue,
+                analyzerAlias: _config.AnalyzerAlias,
+                testCode:      testCode,
+                resultCode:    rawResultValue,
                 suffix:        suffixResolution?.DetectedSuffix ?? "");
 
             // Guardar en BD middleware

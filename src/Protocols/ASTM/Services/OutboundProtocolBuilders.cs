@@ -23,7 +23,7 @@ public class AstmOutboundFrameBuilder
             // The sequence digit is part of the checksummed content, in front of the record text.
             var frameContent = sequence.ToString() + line;
             var checksum = AstmChecksumUtility.Calculate(frameContent);
-            var fullFrame = ASTMConstants.STX + frameContent + ASTMConstants.ETX + checksum + "\r\n";
+            var fullFrame = ASTMConstants.STX + frameContent + ASTMConstants.CR + ASTMConstants.ETX + checksum + "\r\n";
 
             frames.Add(fullFrame);
             // Frame numbers go 1 to 7, then 0, and wrap again: 1,2,…,7,0,1. Only the first frame
