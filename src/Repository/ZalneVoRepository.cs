@@ -77,6 +77,8 @@ namespace ZalneVo.Core.Repository
                     homologated.IsQuantitative = !reader.IsDBNull(1) && reader.GetBoolean(1);
                     homologated.IsTestHomologated = homologated.TestId.HasValue;
                 }
+                // Closed here so the next commands can run on the same connection.
+                reader.Close();
                 // Fallback: si con sufijo no hay match,
                 // reintentamos sin sufijo.
                 if (!homologated.IsTestHomologated && !string.IsNullOrEmpty(suffix))
@@ -95,9 +97,6 @@ namespace ZalneVo.Core.Repository
                     fallback.Parameters.AddWithValue("@alias", analyzerAlias);
                     fallback.Parameters.AddWithValue("@codigo", testCode);
 
-                    // The first reader is still open on the same connection here. This only works
-                    // if the connection allows multiple active result sets, or if the first reader
-                    // has been closed.
                     using var reader2 = await fallback.ExecuteReaderAsync();
                     if (await reader2.ReadAsync())
                     {

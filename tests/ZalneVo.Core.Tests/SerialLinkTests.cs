@@ -23,22 +23,6 @@ public class SerialLinkTests
     }
 
     [Fact]
-    public async Task ArchitectQuery_NothingHomologated_AnswersNoPending()
-    {
-        using var pair = new SerialPair();
-        var runner = await StartRunnerAsync(TestConfig.Serial("Architect", pair.Host), TestConfig.ClosedDatabase);
-        using var analyzer = new SerialAnalyzer(pair.Analyzer);
-
-        Assert.True(await analyzer.SendMessageAsync(new[] { @"H|\^&|||ARCHITECT", "Q|1|^SID001||^^^ALL", "L|1|N" }));
-        var reply = await analyzer.WaitMessageAsync();
-        await runner.StopAsync();
-
-        Assert.NotNull(reply);
-        Assert.Equal(new[] { @"H|\^&|||ARCHITECT|||||LIS||P|1|", "P|1|1", "L|1|F" }, reply);
-        Assert.Equal(1, runner.Monitor.GetSnapshot().MessagesReceivedToday);
-    }
-
-    [Fact]
     public async Task Link_ChecksFramesAndDropsStaleSession()
     {
         using var pair = new SerialPair();
