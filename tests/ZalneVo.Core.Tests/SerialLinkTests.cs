@@ -84,7 +84,7 @@ public class SerialLinkTests
     }
 
     [Fact]
-    public async Task EnqProbe_AckedGoesOnline_UnansweredRequestsRestart()
+    public async Task EnqProbe_AckedGoesOnline_UnansweredRestartsInterface()
     {
         using var pair = new SerialPair();
         var runner = await StartRunnerAsync(TestConfig.Serial("Vitros", pair.Host), TestConfig.ClosedDatabase);
@@ -97,10 +97,12 @@ public class SerialLinkTests
         for (var i = 0; i < 40 && analyzer.EotReceived == 0; i++) await Task.Delay(50);
         Assert.Equal(1, analyzer.EotReceived);
 
+        // No answer: a restart is requested, and the runner closes and reopens the port.
         analyzer.AnswerEnq = false;
-        await runner.Monitor.EvaluateAsync(0, 0);
-        await runner.StopAsync();
-        Assert.Equal(InterfaceHealthStatus.Unreachable, runner.Monitor.Status);
+        await runner.EvaluateAsync(0, 0);
         Assert.Equal("Analizador no responde al ENQ probe", reason);
+        Assert.Equal(1, runner.Monitor.GetSnapshot().RestartsToday);
+        Assert.True(runner.IsRunning);
+        await runner.StopAsync();
     }
 }

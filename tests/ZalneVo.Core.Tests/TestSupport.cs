@@ -61,3 +61,15 @@ public static class TestConfig
         Serial = new SerialConfig { PortName = port }
     };
 }
+
+public static class FreePort
+{
+    public static int Next()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}
