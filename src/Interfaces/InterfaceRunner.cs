@@ -9,6 +9,7 @@ using ZalneVo.Core.Protocols.ASTM.Drivers;
 using ZalneVo.Core.Protocols.HL7;
 using ZalneVo.Core.Protocols.HL7.Drivers;
 using ZalneVo.Core.Repository;
+using ZalneVo.Core.Services.Unity;
 using ZalneVo.Core.Transport;
 
 namespace ZalneVo.Core.Interfaces;
@@ -25,6 +26,7 @@ public class InterfaceRunner
     private readonly IEmailNotifier? _notifier;
     private readonly IAstmDriver? _astmDriver;
     private readonly IHl7Driver? _hl7Driver;
+    private readonly UnityQcService? _unityQc;
     private AstmSerialLink? _serialLink;
     private Hl7TcpServer? _tcpServer;
 
@@ -50,13 +52,15 @@ public class InterfaceRunner
 
         var middlewareRepo = new ZalneVoRepository(loggerFactory.CreateLogger<ZalneVoRepository>(), middlewareConnectionString);
         var lisRepo = new LisRepository(loggerFactory.CreateLogger<LisRepository>(), lisConnectionString);
+        if (config.UnityQc?.Enabled == true)
+            _unityQc = new UnityQcService(loggerFactory.CreateLogger<UnityQcService>(), config.UnityQc, config.AnalyzerAlias);
 
         _astmDriver = config.AnalyzerType switch
         {
             "Architect" => new ArchitectDriver(loggerFactory.CreateLogger<ArchitectDriver>(),
                 middlewareRepo, lisRepo, config, options.LisName, options.LisUserId),
             "DiasorinXL" => new DiasorinXLDriver(loggerFactory.CreateLogger<DiasorinXLDriver>(),
-                middlewareRepo, lisRepo, config, options.LisName, options.LisUserId),
+                middlewareRepo, lisRepo, config, options.LisName, options.LisUserId, _unityQc),
             "Vitros" => new VitrosDriver(loggerFactory.CreateLogger<VitrosDriver>(),
                 middlewareRepo, lisRepo, config, options.LisName, options.LisUserId),
             _ => null
@@ -64,7 +68,7 @@ public class InterfaceRunner
         _hl7Driver = config.AnalyzerType switch
         {
             "Alinity" => new AlinityDriver(loggerFactory.CreateLogger<AlinityDriver>(),
-                middlewareRepo, lisRepo, config, options.LisName, options.LisUserId, loggerFactory),
+                middlewareRepo, lisRepo, config, options.LisName, options.LisUserId, loggerFactory, _unityQc),
             "Cobas5800" => new Cobas5800Driver(loggerFactory.CreateLogger<Cobas5800Driver>(),
                 middlewareRepo, lisRepo, config, options.LisName, options.LisUserId, loggerFactory),
             _ => null
@@ -144,13 +148,22 @@ public class InterfaceRunner
         }
     }
 
+    /// <summary>Tras un mensaje de QC escribe los registros Unity pendientes.</summary>
+    private async Task RegisterQcAsync()
+    {
+        Monitor.RegisterQcResult();
+        if (_unityQc == null) return;
+        await _unityQc.FlushAsync();
+        Monitor.RegisterUnityFileCreated();
+    }
+
     private async Task<List<string>> HandleAstmAsync(AstmMessage message)
     {
         Monitor.RegisterMessageReceived();
         try
         {
             var frames = await _astmDriver!.ProcessMessageAsync(message);
-            if (message.MessageType == AnalyzerMessageType.QualityControl) Monitor.RegisterQcResult();
+            if (message.MessageType == AnalyzerMessageType.QualityControl) await RegisterQcAsync();
             return frames;
         }
         catch (Exception ex)
@@ -172,7 +185,7 @@ public class InterfaceRunner
             if (_options.VerboseHl7Log)
                 _logger.LogInformation("HL7 OUT Alias:{alias} Mensaje:{msg}", Config.AnalyzerAlias, reply);
             await e.RespondAsync(reply);
-            if (e.Message.MessageType == AnalyzerMessageType.QualityControl) Monitor.RegisterQcResult();
+            if (e.Message.MessageType == AnalyzerMessageType.QualityControl) await RegisterQcAsync();
         }
         catch (Exception ex)
         {

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging;
+using ZalneVo.Core.Configuration;
 
 namespace ZalneVo.Core.Services.Unity;
 
@@ -48,7 +49,7 @@ public class UnityQcConfig
 public class UnityQcService
 {
     private readonly ILogger<UnityQcService> _logger;
-    private readonly UnityQcConfig _config;
+    private readonly UnityQcInterfaceConfig _config;
     private readonly string _analyzerAlias;
     private readonly string _baseOutputPath;
     /// <summary>
@@ -64,7 +65,7 @@ public class UnityQcService
 
     public UnityQcService(
         ILogger<UnityQcService> logger,
-        UnityQcConfig config,
+        UnityQcInterfaceConfig config,
         string analyzerAlias)
     {
         _logger     = logger;

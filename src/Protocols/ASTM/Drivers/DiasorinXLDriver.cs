@@ -24,7 +24,7 @@ namespace ZalneVo.Core.Protocols.ASTM.Drivers
     public class DiasorinXLDriver : IAstmDriver
     {
         private readonly ILogger<DiasorinXLDriver> _logger;
-        private readonly ZalneVo.Core.Services.Unity.UnityQcService _unityQc;
+        private readonly ZalneVo.Core.Services.Unity.UnityQcService? _unityQc;
         private readonly IZalneVoRepository _middlewareRepo;
         private readonly ILisRepository _lisRepo;
         private readonly InterfaceConfig _config;
@@ -42,7 +42,8 @@ namespace ZalneVo.Core.Protocols.ASTM.Drivers
             ILisRepository lisRepo,
             InterfaceConfig config,
             string lisName,
-            int lisUserId)
+            int lisUserId,
+            UnityQcService? unityQc = null)
         {
             _logger = logger;
             _middlewareRepo = middlewareRepo;
@@ -50,6 +51,7 @@ namespace ZalneVo.Core.Protocols.ASTM.Drivers
             _config = config;
             _lisName = lisName;
             _lisUserId = lisUserId;
+            _unityQc = unityQc;
         }
 
         public async Task<List<string>> ProcessMessageAsync(AstmMessage message)
@@ -172,6 +174,8 @@ namespace ZalneVo.Core.Protocols.ASTM.Drivers
                 await ProcessSingleResultAsync(message, seg, sampleId,
                     new SuffixResolution { BaseSampleId = sampleId }, isQc: true);
             }
+
+            if (_unityQc?.IsEnabled == true) ExtractUnityQcDiasorin(message, sampleId);
 
             return new List<string>();
         }
@@ -448,7 +452,7 @@ namespace ZalneVo.Core.Protocols.ASTM.Drivers
                             date = parsed;
                     }
 
-                    _unityQc.AddQcRecord(new ZalneVo.Core.Services.Unity.UnityQcRecord
+                    _unityQc?.AddQcRecord(new ZalneVo.Core.Services.Unity.UnityQcRecord
                     {
                         FechaResultado = date,
                         Equipo = analyzer,

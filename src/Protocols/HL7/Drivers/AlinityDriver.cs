@@ -24,7 +24,7 @@ public class AlinityDriver : IHl7Driver
     private readonly string _lisName;
     private readonly int _lisUserId;
     private readonly ILoggerFactory _loggerFactory;
-    private readonly UnityQcService _unityQc;
+    private readonly UnityQcService? _unityQc;
 
     public string AnalyzerType => "Alinity";
 
@@ -37,7 +37,8 @@ public class AlinityDriver : IHl7Driver
         InterfaceConfig config,
         string lisName,
         int lisUserId,
-        ILoggerFactory loggerFactory)
+        ILoggerFactory loggerFactory,
+        UnityQcService? unityQc = null)
     {
         _logger = logger;
         _middlewareRepo = middlewareRepo;
@@ -46,6 +47,7 @@ public class AlinityDriver : IHl7Driver
         _lisName = lisName;
         _lisUserId = lisUserId;
         _loggerFactory = loggerFactory;
+        _unityQc = unityQc;
     }
 
     public async Task<string> ProcessInboundAsync(Hl7Message message)
@@ -115,6 +117,9 @@ public class AlinityDriver : IHl7Driver
 
         if (isQc)
             message.MessageType = AnalyzerMessageType.QualityControl;
+
+        if (isQc && _unityQc?.IsEnabled == true)
+            ExtractAndQueueUnityQcAlinity(message, sampleId);
 
         _logger.LogInformation("Procesando resultados Alinity Alias:{alias} Muestra:{muestra} QC:{qc}",
             _config.AnalyzerAlias, sampleId, isQc);
@@ -461,7 +466,7 @@ public class AlinityDriver : IHl7Driver
                         resultDate = parsedDate;
                 }
 
-                _unityQc.AddQcRecord(new UnityQcRecord
+                _unityQc?.AddQcRecord(new UnityQcRecord
                 {
                     FechaResultado          = resultDate,
                     Equipo                  = analyzer,
