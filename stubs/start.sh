@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts on this machine what the service needs from stubs/ (the SQL Server stand-in with the
-# middleware schema and the LIS tables, socat pseudo-terminals for the serial interfaces), then the
-# service. Ctrl+C stops everything. Analyzer ends of the serial lines: /tmp/zalnevo/NAME-analyzer.
+# middleware schema and the LIS tables, the e-mail API stand-in for alerts, socat pseudo-terminals
+# for the serial interfaces), then the service. Ctrl+C stops everything.
+# Analyzer ends of the serial lines: /tmp/zalnevo/NAME-analyzer.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 run=/tmp/zalnevo
@@ -13,6 +14,9 @@ for name in architect liaison vitros; do
   socat "pty,raw,echo=0,link=$run/$name" "pty,raw,echo=0,link=$run/$name-analyzer" &
   pids+=($!)
 done
+
+dotnet run --project stubs/EmailApi -- --port 14340 &
+pids+=($!)
 
 dotnet run --project stubs/SqlServer -- --port 14330 --data "$run/sqldata" \
   ZalneVo=sql/ZalneVo.sql Lis=stubs/SqlServer/lis.sql &

@@ -76,6 +76,7 @@ public class CloudReportingOptions
 public class NotificationOptions
 {
     public bool Enabled { get; set; } = false;
+    public string ApiUrl { get; set; } = "https://api.brevo.com/v3/smtp/email";
     public string ApiKey { get; set; } = string.Empty;
     public string FromAddress { get; set; } = string.Empty;
     public string FromName { get; set; } = string.Empty;

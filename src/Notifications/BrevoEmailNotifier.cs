@@ -59,7 +59,7 @@ public class BrevoEmailNotifier : IEmailNotifier
             var content = new StringContent(json, Encoding.UTF8, "application/json");
 
             var request = new HttpRequestMessage(HttpMethod.Post,
-                "https://api.brevo.com/v3/smtp/email");
+                _options.ApiUrl);
             request.Headers.Add("api-key", _options.ApiKey);
             request.Headers.Add("accept",  "application/json");
             request.Content = content;
