@@ -75,6 +75,18 @@ public class DriverTests(SqlStandIn sql) : IClassFixture<SqlStandIn>
         Assert.Equal(true, await SentFlagAsync(s.Mw, "SID100"));
         Assert.Equal("1.25", await Db.ScalarAsync(s.Lis, "SELECT DES_RESULT FROM DONATION_TEST WHERE ID_TEST = 12"));
         Assert.Equal(12, await Db.ScalarAsync(s.Mw, "SELECT id_prueba_lis FROM tra_resultados_middleware"));
+
+        // A preliminary (P) result is skipped; a control sample is stored as QC and not sent.
+        await Db.OrderAsync(s.Lis, "QC7", DateTime.Now, false, 12);
+        Assert.True(await s.Analyzer.SendMessageAsync(new[]
+        {
+            @"H|\^&|||ARCHITECT", "P|1", "O|1|QC7||^^^TSH", "R|1|^^^TSH^^^^P|9.99", "R|2|^^^TSH^^^^F|2.5", "L|1|N"
+        }));
+        var qc = await Db.EventuallyAsync(() => Db.ScalarAsync(s.Mw,
+            "SELECT codigo_resultado_analizador FROM tra_resultados_middleware WHERE muestra = 'QC7' AND fla_qc = 1"), v => v != null);
+        Assert.Equal("2.5", qc);
+        Assert.Equal(1, await Db.ScalarAsync(s.Mw, "SELECT COUNT(1) FROM tra_resultados_middleware WHERE muestra = 'QC7' AND fla_enviado_lis = 0"));
+        Assert.Null(await Db.ScalarAsync(s.Lis, "SELECT DES_RESULT FROM DONATION_TEST WHERE ID_DONATION = 2"));
     }
 
     [Fact]
@@ -93,9 +105,15 @@ public class DriverTests(SqlStandIn sql) : IClassFixture<SqlStandIn>
         s.Config.AutoProgramIfNoSample = true;
         Assert.Equal(new[] { "O|1|SID999||^^^TSH", "O|1|SID999||^^^FT4" }, Orders(await s.QueryAsync(3, Query("SID999"))));
 
+        var person = await Db.ScalarAsync(s.Lis, "INSERT INTO PERSON (DES_NAME, DES_SURNAME, COD_CIVILID) OUTPUT INSERTED.ID_PERSON VALUES ('Ana', 'Pérez', 'X123')");
+        await Db.ScalarAsync(s.Lis, "UPDATE DONATION SET ID_PERSON = @p0", person);
+        s.Config.UsePatientData = true;
+        Assert.Equal("P|1|X123|||Pérez^Ana||19800101|U|||||X^X", (await s.QueryAsync(4, Query("SID200")))![1]);
+
         s.Config.AutoProgramIfNoSample = false;
+        s.Config.UsePatientData = false;
         s.Config.WorkOrderMode = "FULL_PANEL";
-        Assert.Equal(new[] { "O|1|SID200||^^^TSH", "O|1|SID200||^^^FT4" }, Orders(await s.QueryAsync(4, Query("SID200"))));
+        Assert.Equal(new[] { "O|1|SID200||^^^TSH", "O|1|SID200||^^^FT4" }, Orders(await s.QueryAsync(5, Query("SID200"))));
     }
 
     [Fact]
