@@ -6,7 +6,7 @@ namespace ZalneVo.Core.Protocols.ASTM.Services;
 
 /// <summary>
 /// Constructor de frames ASTM listos para enviar a un analizador.
-/// Agrega STX, número de secuencia, ETX, checksum y CR LF de cierre.
+/// Agrega STX, número de secuencia, CR y ETX tras el texto, checksum y CR LF de cierre.
 /// </summary>
 public class AstmOutboundFrameBuilder
 {
