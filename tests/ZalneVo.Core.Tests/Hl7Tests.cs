@@ -54,7 +54,7 @@ public class Hl7Tests(SqlStandIn sql) : IClassFixture<SqlStandIn>
         Assert.Contains("MSA|AA|A2", rsp);
         var oml = await orders.WaitOrderAsync();
         Assert.Contains("OML^O33", oml);
-        Assert.Contains("OBR||ORDER#1#SID501||40^1017^99ABT", oml);
+        Assert.Contains("OBR||ORDER#1#SID501||1017^1017^99ABT", oml);
 
         var status = await analyzer.SendAsync(Message("SSU^U03^SSU_U03", "A3", "EQU|ALINITY"));
         Assert.Contains("ACK^U03^SSU_U03", status);
@@ -86,6 +86,26 @@ public class Hl7Tests(SqlStandIn sql) : IClassFixture<SqlStandIn>
 
         Assert.Null(await analyzer.SendAsync(Message("ACK^O33^ACK", "C3", "MSA|AA|X1"), 1000));
         await runner.StopAsync();
+    }
+
+    [Fact]
+    public async Task Cobas5800_DecimalPoint_ParsedInvariant_OnDecimalCommaHost()
+    {
+        var (mw, lis) = sql.NewDatabases();
+        await Db.HomologateAsync(mw, "Cobas5800", "Cobas58001", "test", "HBV", 50);
+        await Db.OrderAsync(lis, "SID700", DateTime.Now, false, 50);
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("es-CO");
+        try
+        {
+            var runner = await StartRunnerAsync("Cobas5800", mw, lis);
+            using var analyzer = new Hl7Analyzer("127.0.0.1", runner.Config.Tcp!.InboundPort, "Cobas5800");
+            await analyzer.SendAsync(Message("OUL^R22^OUL_R22", "C1", "SPM|1|SID700||PLASMA|||||||P", "SAC|||SID700",
+                "OBX|1|ST|HBV^HBV DNA^ROCHE||152.7|IU/mL"));
+            await runner.StopAsync();
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+        Assert.Equal("152,7", await Db.ScalarAsync(lis, "SELECT DES_RESULT FROM DONATION_TEST WHERE ID_DONATION = 1"));
     }
 
     [Fact]

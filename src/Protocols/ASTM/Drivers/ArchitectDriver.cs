@@ -461,5 +461,6 @@ public class ArchitectDriver : IAstmDriver
         segment.Fields.Count > index ? segment.Fields[index] ?? string.Empty : string.Empty;
 
     private static decimal? TryParseDecimal(string value) =>
-        decimal.TryParse(value, out var result) ? result : null;
+        decimal.TryParse(value, System.Globalization.NumberStyles.Number,
+            System.Globalization.CultureInfo.InvariantCulture, out var result) ? result : null;
 }

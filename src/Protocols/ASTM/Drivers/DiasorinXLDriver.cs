@@ -221,9 +221,9 @@ namespace ZalneVo.Core.Protocols.ASTM.Drivers
                 };
 
                 // NumericValue is set only for quantitative tests whose text parses.
-                // decimal.TryParse uses the current culture, so "1.5" vs "1,5" depends on the
-                // host's settings. Values like "<0.5" leave it null.
-                if (homologated.IsQuantitative && decimal.TryParse(resultValue, out var numVal))
+                // Values like "<0.5" leave it null.
+                if (homologated.IsQuantitative && decimal.TryParse(resultValue, System.Globalization.NumberStyles.Number,
+                        System.Globalization.CultureInfo.InvariantCulture, out var numVal))
                     labResult.NumericValue = numVal;
 
                 // The result is saved before the homologation check, so results without a

@@ -347,7 +347,7 @@ public class AlinityDriver : IHl7Driver
         int orderNum = 1;
         foreach (var test in tests)
         {
-            sb.Append($"OBR||ORDER#{orderNum}#{sampleId}||{test.LisTestId}^{test.TestName}^99ABT|||||||A\r");
+            sb.Append($"OBR||ORDER#{orderNum}#{sampleId}||{test.TestCode}^{test.TestName}^99ABT|||||||A\r");
             orderNum++;
         }
 

@@ -186,7 +186,8 @@ public class Cobas5800Driver : IHl7Driver
             // NumericValue is set only for quantitative tests whose text parses as a decimal.
             // Otherwise it keeps its default and ResultValue keeps the text.
             if (homologated.IsQuantitative &&
-                decimal.TryParse(resultValue, out var numVal))
+                decimal.TryParse(resultValue, System.Globalization.NumberStyles.Number,
+                    System.Globalization.CultureInfo.InvariantCulture, out var numVal))
                 labResult.NumericValue = numVal;
 
             // The result is saved before the homologation and QC checks, so every result is
