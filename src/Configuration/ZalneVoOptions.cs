@@ -103,11 +103,10 @@ public class ConfigUiOptions
     /// 480 minutes is an 8-hour session.
     /// </summary>
     public int SessionTimeoutMinutes { get; set; } = 480;
-    public List<ConfigUiUser> Users { get; set; } = new()
-    {
-        new() { Username = "admin", Password = "admin", Role = "admin" },
-        new() { Username = "superadmin", Password = "superadmin", Role = "superadmin" }
-    };
+    /// <summary>
+    /// No built-in accounts: the users come only from the configuration's Users section.
+    /// </summary>
+    public List<ConfigUiUser> Users { get; set; } = new();
 }
 
 public class ConfigUiUser

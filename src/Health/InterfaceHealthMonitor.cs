@@ -217,17 +217,23 @@ public class InterfaceHealthMonitor
             }
 
             _serialPortRef.DataReceived += OnProbeData;
-            // Sends ENQ (0x05) and waits for ACK (0x06) in any bytes that arrive.
-            _serialPortRef.Write(new[] { '\x05' }, 0, 1);
+            bool completed;
+            try
+            {
+                // Sends ENQ (0x05) and waits for ACK (0x06) in any bytes that arrive.
+                _serialPortRef.Write(new[] { '\x05' }, 0, 1);
 
-            // The analyzer has 3000 ms to answer. The delay task is not cancelled when the ACK
-            // wins.
-            var timeout = Task.Delay(3000);
-            var completed = await Task.WhenAny(ackTcs.Task, timeout) == ackTcs.Task;
-
-            // The handler is removed on both outcomes so later data goes back to the normal
-            // reader. On an exception the handler stays attached.
-            _serialPortRef.DataReceived -= OnProbeData;
+                // The analyzer has 3000 ms to answer. The delay task is not cancelled when the ACK
+                // wins.
+                var timeout = Task.Delay(3000);
+                completed = await Task.WhenAny(ackTcs.Task, timeout) == ackTcs.Task;
+            }
+            finally
+            {
+                // The handler is removed on every outcome, an exception included, so later data
+                // goes back to the normal reader.
+                _serialPortRef.DataReceived -= OnProbeData;
+            }
 
             if (completed)
             {

@@ -202,11 +202,11 @@ public class LisRepository : ILisRepository
                       AND DES_RESULT  IS NULL
                       AND ID_TEST     = @idTest
                 """, conn);
-            // ID_RESULT is written as SQL NULL when there is no result id, so the row stays open
-            // to a later UPDATE.
+            // ID_RESULT, and DES_RESULT when the id has no description, are written as SQL NULL
+            // when there is no result id, so the row stays open to a later UPDATE.
             cmd.Parameters.AddWithValue("@idResult", result.LisResultId.HasValue ? result.LisResultId.Value : DBNull.Value);
             cmd.Parameters.AddWithValue("@usr", lisUserId);
-            cmd.Parameters.AddWithValue("@desResult", desResult);
+            cmd.Parameters.AddWithValue("@desResult", string.IsNullOrEmpty(desResult) ? DBNull.Value : desResult);
             cmd.Parameters.AddWithValue("@time", timeNow);
             cmd.Parameters.AddWithValue("@idDonation", idDonation);
             cmd.Parameters.AddWithValue("@idTest", result.LisTestId!.Value);

@@ -1,5 +1,5 @@
 // STAND-IN: plays the analyzer's side of an HL7 v2.5.1 TCP link (a device, not rebuilt).
-// Framing by analyzer type: Alinity VT message FS CR, Cobas5800 CR message FS CR. Hl7Analyzer sends
+// Framing by analyzer type: Alinity VT message FS CR, Cobas5800 VT message FS CR LF. Hl7Analyzer sends
 // a message and reads the reply on the same connection; Hl7OrderListener takes the work orders
 // (OML^O33) the host sends, prints them and answers each with an ACK.
 using System.Net;
@@ -11,7 +11,7 @@ namespace ZalneVo.Stubs.Analyzer;
 public static class Hl7Frames
 {
     public static string Wrap(string message, string framing) =>
-        (framing == "Cobas5800" ? "\r" : "\x0B") + message + "\x1C\r";
+        "\x0B" + message + (framing == "Cobas5800" ? "\x1C\r\n" : "\x1C\r");
 
     /// <summary>Takes every whole frame out of the buffer.</summary>
     public static List<string> Take(StringBuilder buffer)

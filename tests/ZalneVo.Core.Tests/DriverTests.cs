@@ -90,6 +90,26 @@ public class DriverTests(SqlStandIn sql) : IClassFixture<SqlStandIn>
     }
 
     [Fact]
+    public async Task ArchitectAndDiasorinXL_DecimalPoint_ParsedInvariant_OnDecimalCommaHost()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("es-CO");
+        try
+        {
+            foreach (var (type, header, record) in new[] { ("Architect", "ARCHITECT", "R|1|^^^TSH^^^^F|1.5"), ("DiasorinXL", "LIAISONXL", "R|1|^^^TSH^TSH|1.5") })
+            {
+                await using var s = await StartAsync(type);
+                await Db.HomologateAsync(s.Mw, type, type + "1", "test", "TSH", 12);
+                await Db.OrderAsync(s.Lis, "SID800", DateTime.Now, false, 12);
+                Assert.True(await s.Analyzer.SendMessageAsync(new[] { $@"H|\^&|||{header}", "P|1", "O|1|SID800||^^^TSH", record, "L|1|N" }));
+                Assert.Equal(true, await SentFlagAsync(s.Mw, "SID800"));
+                Assert.Equal("1,5", await Db.ScalarAsync(s.Lis, "SELECT DES_RESULT FROM DONATION_TEST WHERE ID_TEST = 12"));
+            }
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+    }
+
+    [Fact]
     public async Task Architect_Query_AnswersPendingTestsFullPanelAndAutoProgram()
     {
         await using var s = await StartAsync("Architect");
@@ -132,10 +152,18 @@ public class DriverTests(SqlStandIn sql) : IClassFixture<SqlStandIn>
         Assert.Equal(true, await SentFlagAsync(s.Mw, "SID300"));
         Assert.Equal("0.42", await Db.ScalarAsync(s.Lis, "SELECT DES_RESULT FROM SAMPLE_TEST WHERE ID_TEST = 20"));
 
+        // A suffix sent as a component of the sample field reaches its own homologation.
+        await Db.OrderAsync(s.Lis, "SID302", DateTime.Now, false, 21);
+        Assert.True(await s.Analyzer.SendMessageAsync(new[]
+        {
+            @"H|\^&|||LIAISONXL", "P|1", "O|1|SID302^EDTA||^^^HCV", "R|1|^^^HCV^HCV|0.9|S/CO", "L|1|N"
+        }));
+        Assert.Equal(true, await SentFlagAsync(s.Mw, "SID302"));
+
         var reply = await s.QueryAsync(1, @"H|\^&|||LIAISONXL", "Q|1|^SID301^EDTA||^^^ALL", "L|1|N");
         var order = Assert.Single(reply!, r => r.StartsWith("O|"));
-        Assert.StartsWith("O|1|SID301EDTA||^^^HCV^|", order);
-        Assert.Contains("Q|1|SID301EDTA||HCV||||||||", reply!);
+        Assert.StartsWith("O|1|SID301^EDTA||^^^HCV^|", order);
+        Assert.Contains("Q|1|SID301^EDTA||HCV||||||||", reply!);
     }
 
     [Fact]

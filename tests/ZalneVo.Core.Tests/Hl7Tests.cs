@@ -59,8 +59,21 @@ public class Hl7Tests(SqlStandIn sql) : IClassFixture<SqlStandIn>
         var status = await analyzer.SendAsync(Message("SSU^U03^SSU_U03", "A3", "EQU|ALINITY"));
         Assert.Contains("ACK^U03^SSU_U03", status);
         Assert.Contains("MSA|AA|A3", status);
+
+        // A character whose UTF-8 bytes fall across two reads is decoded whole.
+        using (var client = new TcpClient("127.0.0.1", runner.Config.Tcp.InboundPort))
+        {
+            var bytes = System.Text.Encoding.UTF8.GetBytes(Hl7Frames.Wrap(Message("SSU^U03^SSU_U03", "A4", "EQU|PEÑA"), "Alinity"));
+            var cut = Array.IndexOf(bytes, (byte)0xC3) + 1;
+            await client.GetStream().WriteAsync(bytes.AsMemory(0, cut));
+            await Task.Delay(300);
+            await client.GetStream().WriteAsync(bytes.AsMemory(cut));
+            using var cts = new CancellationTokenSource(5000);
+            Assert.Contains("MSA|AA|A4", (await Hl7Frames.ReadAsync(client.GetStream(), new(), cts.Token))[0]);
+        }
         await runner.StopAsync();
         Assert.True(_log.Contains("HL7 IN Alias:Alinity1"));
+        Assert.True(_log.Contains("EQU|PEÑA"));
     }
 
     [Fact]
@@ -142,7 +155,8 @@ public class Hl7Tests(SqlStandIn sql) : IClassFixture<SqlStandIn>
         Assert.Equal(new[] { "MSH|2", "MSH|3" }, alinity.Feed("\x0BMSH|2\x1C\r\x0BMSH|3\x1C\r"));
 
         var cobas = new Hl7FrameExtractor(Hl7FramingType.Cobas5800);
-        Assert.Empty(cobas.Feed("\rMSH|1\rOB"));
-        Assert.Equal(new[] { "MSH|1\rOBX|1", "MSH|2" }, cobas.Feed("X|1\x1C\r\rMSH|2\x1C\r"));
+        Assert.Empty(cobas.Feed("\x0BMSH|1\rOB"));
+        Assert.Equal(new[] { "MSH|1\rOBX|1", "MSH|2" }, cobas.Feed("X|1\x1C\r\n\x0BMSH|2\x1C\r\n"));
+        Assert.Equal("\x0BMSH|1\x1C\r\n", Hl7FrameExtractor.WrapMessage("MSH|1", Hl7FramingType.Cobas5800));
     }
 }

@@ -99,6 +99,12 @@ public class RepositoryTests(SqlStandIn sql) : IClassFixture<SqlStandIn>
         Assert.True(await Lis.SendResultAsync(result, 7));
         Assert.False(await Lis.SendResultAsync(Result("NONE", 30, positive), 7));
         Assert.Equal("Positivo", await Lis.GetResultDescriptionAsync(positive));
+
+        // A donation result with no LIS result id leaves the row open for the real one.
+        await Db.OrderAsync(_db.Lis, "DON1", DateTime.Now, false, 31);
+        await Lis.SendResultAsync(Result("DON1", 31), 7);
+        Assert.True(await Lis.SendResultAsync(Result("DON1", 31, positive), 7));
+        Assert.Equal("Positivo", await Db.ScalarAsync(_db.Lis, "SELECT DES_RESULT FROM DONATION_TEST WHERE ID_TEST = 31"));
     }
 
     [Fact]

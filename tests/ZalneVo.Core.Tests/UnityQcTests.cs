@@ -35,19 +35,27 @@ public class UnityQcTests(SqlStandIn sql) : IClassFixture<SqlStandIn>, IDisposab
         config.UnityQc = new UnityQcInterfaceConfig { Enabled = true, OutputPath = _output, FieldSeparator = ";" };
         var runner = await StartRunnerAsync(config);
         using var analyzer = new SerialAnalyzer(pair.Analyzer);
-
-        Assert.True(await analyzer.SendMessageAsync(new[]
+        Task<bool> SendAsync(string value) => analyzer.SendMessageAsync(new[]
         {
             @"H|\^&|||LIAISONXL^1.0", "P|1", "O|1|QC1234^LOT9||^^^HBSAG",
-            "R|1|^^^HBSAG^HBsAg|0.05|S/CO||N||F||||20261214093000", "L|1|N"
-        }));
+            $"R|1|^^^HBSAG^HBsAg|{value}|S/CO||N||F||||20261214093000", "L|1|N"
+        });
 
-        var expected = "20261214093000;LIAISONXL;QC1234^LOT9;QC1234;HBSAG;HBsAg;0.05;";
+        // A directory in the file's place makes the first write fail; its record is kept for the next.
+        var blocker = Path.Combine(_output, $"DiasorinXL1_{DateTime.Today:yyyyMMdd}.txt");
+        Directory.CreateDirectory(blocker);
+        Assert.True(await SendAsync("0.05"));
+        Assert.True(await Db.EventuallyAsync(() => Task.FromResult(_log.Contains("Unity QC: error escribiendo")), v => v));
+        Directory.Delete(blocker);
+        Assert.True(await SendAsync("0.06"));
+
+        var expected = "20261214093000;LIAISONXL;QC1234^LOT9;QC1234;HBSAG;HBsAg;0.05;" + Environment.NewLine
+            + "20261214093000;LIAISONXL;QC1234^LOT9;QC1234;HBSAG;HBsAg;0.06;";
         Assert.Equal(expected + Environment.NewLine, await FileAsync("DiasorinXL1", expected));
         await Db.EventuallyAsync(() => Task.FromResult(runner.Monitor.GetSnapshot().UnityFilesCreatedToday), n => n == 1);
         var snapshot = runner.Monitor.GetSnapshot();
         await runner.StopAsync();
-        Assert.Equal((1, 1), (snapshot.QcResultsReceivedToday, snapshot.UnityFilesCreatedToday));
+        Assert.Equal((2, 1), (snapshot.QcResultsReceivedToday, snapshot.UnityFilesCreatedToday));
     }
 
     [Fact]

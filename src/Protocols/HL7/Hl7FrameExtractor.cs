@@ -68,9 +68,7 @@ namespace ZalneVo.Core.Protocols.HL7
             return _framingType switch
             {
                 Hl7FramingType.Alinity => content.IndexOf('\x0B'),
-                Hl7FramingType.Cobas5800 => content.IndexOf("MSH") > 0
-                    ? content.IndexOf('\r')
-                    : content.IndexOf("MSH") >= 0 ? -1 : -1,
+                Hl7FramingType.Cobas5800 => content.IndexOf('\x0B'),
                 _ => content.IndexOf('\x0B')
             };
         }
@@ -87,7 +85,7 @@ namespace ZalneVo.Core.Protocols.HL7
                 Hl7FramingType.Alinity =>
                     $"\x0B{hl7Message}\x1C\r",
                 Hl7FramingType.Cobas5800 =>
-                    $"\r{hl7Message}\x1C\r",
+                    $"\x0B{hl7Message}\x1C\r\n",
                 _ => $"\x0B{hl7Message}\x1C\r"
             };
         }

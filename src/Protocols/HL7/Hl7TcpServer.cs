@@ -31,6 +31,7 @@ public class Hl7TcpServer
 
     private TcpListener? _listener;
     private CancellationTokenSource? _cts;
+    private int _clients;
     public TcpConnectionHealth ConnectionHealth { get; } = new();
     public event EventHandler<Hl7MessageReceivedEventArgs>? MessageReceived;
 
@@ -88,6 +89,7 @@ public class Hl7TcpServer
                 var client = await _listener!.AcceptTcpClientAsync(token);
                 var remoteIp = ((IPEndPoint)client.Client.RemoteEndPoint!).Address.ToString();
                 _logger.LogInformation("Conexión TCP recibida de {ip} Alias:{alias}", remoteIp, _config.AnalyzerAlias);
+                Interlocked.Increment(ref _clients);
                 ConnectionHealth.State = TcpConnectionState.Connected;
                 ConnectionHealth.LastConnectedAt = DateTime.Now;
                 // Each client runs on its own task, so several analyzers can be served at once,
@@ -113,12 +115,14 @@ public class Hl7TcpServer
     private async Task HandleClientAsync(TcpClient client, CancellationToken token)
     {
         var extractor = new Hl7FrameExtractor(_framingType);
+        var decoder = Encoding.UTF8.GetDecoder();
         try
         {
             using (client)
             {
                 var stream = client.GetStream();
                 var buffer = new byte[8192];
+                var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
                 while (!token.IsCancellationRequested && client.Connected)
                 {
                     int read;
@@ -135,9 +139,9 @@ public class Hl7TcpServer
                     catch { break; }
 
                     if (read == 0) break;
-                    // Each read is decoded on its own, so a multi-byte UTF-8 character split
-                    // across two reads turns into replacement characters on both sides.
-                    var raw = Encoding.UTF8.GetString(buffer, 0, read);
+                    // One decoder per connection keeps the bytes of a UTF-8 character split across
+                    // two reads until the rest arrives.
+                    var raw = new string(chars, 0, decoder.GetChars(buffer, 0, read, chars, 0));
                     _logger.LogDebug("HL7 TCP IN Alias:{alias} Bytes:{bytes}", _config.AnalyzerAlias, read);
                     ConnectionHealth.LastActivityAt = DateTime.Now;
 
@@ -171,9 +175,9 @@ public class Hl7TcpServer
         { _logger.LogError(ex, "Error manejando cliente TCP Alias:{alias}", _config.AnalyzerAlias); }
         finally
         {
-            // Closing any one client marks the server Listening, even if other clients accepted in
-            // parallel are still connected.
-            ConnectionHealth.State = TcpConnectionState.Listening;
+            // Only the last open client to close marks the server Listening again.
+            if (Interlocked.Decrement(ref _clients) == 0)
+                ConnectionHealth.State = TcpConnectionState.Listening;
             _logger.LogInformation("Conexión TCP cerrada Alias:{alias}", _config.AnalyzerAlias);
         }
     }

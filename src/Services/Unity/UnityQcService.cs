@@ -107,8 +107,8 @@ public class UnityQcService
         {
             if (_pending.Count == 0) return;
             // The buffer is copied and cleared under the lock, so records added during a slow
-            // write go into the next flush. If the write fails, the copied records are logged as
-            // an error and not put back.
+            // write go into the next flush. If the write fails, the copied records are put back
+            // in front for the next flush and the error goes to the caller.
             toWrite = new List<UnityQcRecord>(_pending);
             _pending.Clear();
         }
@@ -135,6 +135,8 @@ public class UnityQcService
         {
             _logger.LogError(ex,
                 "Unity QC: error escribiendo archivo Alias:{alias}", _analyzerAlias);
+            lock (_pending) _pending.InsertRange(0, toWrite);
+            throw;
         }
         finally
         {

@@ -122,7 +122,10 @@ namespace ZalneVo.Core.Protocols.ASTM.Drivers
 
         private async Task<List<string>> ProcessResultAsync(AstmMessage message)
         {
-            var rawSampleId = ExtractSampleId(message);
+            // The whole sample field goes to the resolver, so a suffix sent as a component
+            // ('1000014435^D') is detected; the base is the first component of what remains.
+            var orderSeg = message.Segments.FirstOrDefault(s => s.SegmentType == AstmSegmentType.Order);
+            var rawSampleId = orderSeg != null ? GetField(orderSeg, 2).Trim() : string.Empty;
 
             // Obtenemos las homologaciones antes de resolver el sufijo para poder verificar
             // si el SKU existe como tal (ej: '1000014435^D' es una muestra válida, no una dilución)
@@ -132,7 +135,7 @@ namespace ZalneVo.Core.Protocols.ASTM.Drivers
             // The homologations are passed in so the resolver can check the full id against them
             // before it treats a trailing part as a suffix.
             var suffixResolution = _suffixResolver.Resolve(rawSampleId, homologations);
-            var baseSampleId = suffixResolution.BaseSampleId;
+            var baseSampleId = suffixResolution.BaseSampleId.Split('^')[0];
 
             if (suffixResolution.HasSuffix)
             {
@@ -289,7 +292,7 @@ namespace ZalneVo.Core.Protocols.ASTM.Drivers
             // Resolvemos el sufijo pasando las homologaciones — si el SKU completo existe
             // como sampleID (ej: '1000014435^D'), no dividimos el sufijo.
             var suffixResolution = _suffixResolver.Resolve(rawSampleId, homologations);
-            var baseSampleId = suffixResolution.BaseSampleId;
+            var baseSampleId = suffixResolution.BaseSampleId.Split('^')[0];
 
             // Only homologations that match the detected suffix are offered as tests, in both
             // modes below.
@@ -379,10 +382,10 @@ namespace ZalneVo.Core.Protocols.ASTM.Drivers
         {
             var querySeg = message.Segments.FirstOrDefault(s => s.SegmentType == AstmSegmentType.Query);
             if (querySeg == null) return string.Empty;
-            // Unlike ExtractSampleId, this removes every '^' and joins the components rather than
-            // keeping the first one. For example, "^1000014435^D" becomes "1000014435D", and that
-            // joined string is what gets suffix resolution and is echoed back in the work order.
-            return GetField(querySeg, 2).Replace("^", "").Trim();
+            // Only the empty leading and trailing components are dropped. For example,
+            // "^1000014435^D" becomes "1000014435^D", which gets suffix resolution and is echoed
+            // back in the work order as the analyzer sent it.
+            return GetField(querySeg, 2).Trim().Trim('^');
         }
 
         /// <summary>

@@ -308,7 +308,7 @@ public class Cobas5800Driver : IHl7Driver
         // With no tests, an order with no tests is still sent, so the analyzer gets an explicit
         // "nothing pending" reply.
         var hl7 = tests.Any()
-            ? BuildOmlO33(sampleId, tests, rack, position)
+            ? BuildOmlO33(sampleId, tests, patient, rack, position)
             : BuildOmlO33NoPending(sampleId, rack, position);
 
         // A new client is created for each order, with Cobas5800 framing, and goes to the
@@ -364,7 +364,7 @@ public class Cobas5800Driver : IHl7Driver
     /// OML^O33 con extensión Roche WOS — Work Order Step Roche Extension.
     /// Por cada prueba: ORC|NW + OBR + TCD.
     /// </summary>
-    private string BuildOmlO33(string sampleId, List<PendingTest> tests,
+    private string BuildOmlO33(string sampleId, List<PendingTest> tests, PatientInfo patient,
         string rack, string position)
     {
         var timestamp = DateTime.Now.ToString("yyyyMMddHHmmss") + TimezoneOffset;
@@ -388,6 +388,9 @@ public class Cobas5800Driver : IHl7Driver
         // RFP WOS_ROCHE — Work Order Step Roche Extension
         sb.Append($"MSH|^~\\&|{_lisName}||{_config.AnalyzerNameInFrame}||{timestamp}||OML^O33^OML_O33|{msgKey}|P|2.5.1|||NE|AL||UNICODE UTF-8|||LAB-28^ROCHE");
         sb.Append('\r');
+        // The patient fetched for the order goes in a PID when patient data is on.
+        if (_config.UsePatientData)
+            sb.Append($"PID|||{patient.DocumentId}||{patient.LastName}^{patient.FirstName}^^^^^L||{patient.BirthDate}|{patient.Gender}\r");
         sb.Append($"SPM|1|{sampleId}||PLASMA|||||||P");
         sb.Append('\r');
         // SAC con rack y posición
