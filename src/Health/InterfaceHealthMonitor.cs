@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using System.IO.Ports;
+using ZalneVo.Core.Configuration;
 
 namespace ZalneVo.Core.Health;
 
@@ -11,7 +12,7 @@ namespace ZalneVo.Core.Health;
 public class InterfaceHealthMonitor
 {
     private readonly ILogger<InterfaceHealthMonitor> _logger;
-    private readonly ZalneVo.Core.Configuration.InterfaceConfig _config;
+    private readonly InterfaceConfig _config;
     private readonly string _middlewareVersion;
     private InterfaceHealthStatus _status;
     private DateTime _lastActivity = DateTime.Now;
@@ -28,14 +29,14 @@ public class InterfaceHealthMonitor
     private bool _probeInProgress;
     private readonly InterfaceLicenseStatus? _licenseStatus;
 
-    public ZalneVo.Core.Configuration.InterfaceConfig Config => _config;
+    public InterfaceConfig Config => _config;
     public InterfaceHealthStatus Status => _status;
     public DateTime LastActivity => _lastActivity;
 
-    public event Action<ZalneVo.Core.Configuration.InterfaceConfig, string>? RestartRequested;
+    public event Action<InterfaceConfig, string>? RestartRequested;
 
     public InterfaceHealthMonitor(
-        ZalneVo.Core.Configuration.InterfaceConfig config,
+        InterfaceConfig config,
         string middlewareVersion,
         ILogger<InterfaceHealthMonitor> logger,
         InterfaceLicenseStatus? licenseStatus = null)
@@ -211,7 +212,7 @@ public class InterfaceHealthMonitor
                     // This runs on the port's event thread. Any exception is swallowed so that a
                     // read failure only lets the probe time out.
                     var data = _serialPortRef!.ReadExisting();
-                    if (data.Contains('\x06')) ackTcs.TrySetResult(true);
+                    if (data.Contains(ASTMConstants.ACK)) ackTcs.TrySetResult(true);
                 }
                 catch { }
             }
@@ -221,7 +222,7 @@ public class InterfaceHealthMonitor
             try
             {
                 // Sends ENQ (0x05) and waits for ACK (0x06) in any bytes that arrive.
-                _serialPortRef.Write(new[] { '\x05' }, 0, 1);
+                _serialPortRef.Write(new[] { ASTMConstants.ENQ }, 0, 1);
 
                 // The analyzer has 3000 ms to answer. The delay task is not cancelled when the ACK
                 // wins.
@@ -239,7 +240,7 @@ public class InterfaceHealthMonitor
             {
                 // EOT (0x04) ends the session that the ACK opened, so the analyzer is not left
                 // waiting.
-                _serialPortRef.Write(new[] { '\x04' }, 0, 1);
+                _serialPortRef.Write(new[] { ASTMConstants.EOT }, 0, 1);
                 _status = InterfaceHealthStatus.Online;
                 // Success restarts the silence clock, so the next probe waits another full probe
                 // threshold.

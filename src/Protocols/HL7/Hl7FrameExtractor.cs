@@ -35,7 +35,7 @@ namespace ZalneVo.Core.Protocols.HL7
 
                 // The end marker is searched only after the start, so a 0x1C before any start
                 // stays in the buffer.
-                var endIndex = content.IndexOf('\x1C', startIndex);
+                var endIndex = content.IndexOf(Hl7FramingChars.FS, startIndex);
                 if (endIndex < 0) break;
 
                 var msgContent = content.Substring(
@@ -67,9 +67,9 @@ namespace ZalneVo.Core.Protocols.HL7
         {
             return _framingType switch
             {
-                Hl7FramingType.Alinity => content.IndexOf('\x0B'),
-                Hl7FramingType.Cobas5800 => content.IndexOf('\x0B'),
-                _ => content.IndexOf('\x0B')
+                Hl7FramingType.Alinity => content.IndexOf(Hl7FramingChars.VT),
+                Hl7FramingType.Cobas5800 => content.IndexOf(Hl7FramingChars.VT),
+                _ => content.IndexOf(Hl7FramingChars.VT)
             };
         }
 
@@ -83,10 +83,10 @@ namespace ZalneVo.Core.Protocols.HL7
             return framingType switch
             {
                 Hl7FramingType.Alinity =>
-                    $"\x0B{hl7Message}\x1C\r",
+                    $"{Hl7FramingChars.VT}{hl7Message}{Hl7FramingChars.FS}\r",
                 Hl7FramingType.Cobas5800 =>
-                    $"\x0B{hl7Message}\x1C\r\n",
-                _ => $"\x0B{hl7Message}\x1C\r"
+                    $"{Hl7FramingChars.VT}{hl7Message}{Hl7FramingChars.FS}\r\n",
+                _ => $"{Hl7FramingChars.VT}{hl7Message}{Hl7FramingChars.FS}\r"
             };
         }
     }

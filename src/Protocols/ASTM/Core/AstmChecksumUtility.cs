@@ -1,3 +1,5 @@
+using ZalneVo.Core.Configuration;
+
 namespace ZalneVo.Core.Protocols.ASTM.Core;
 
 /// <summary>
@@ -20,8 +22,8 @@ public static class AstmChecksumUtility
         // "51".
         int sum = 0;
         foreach (char c in frameContent) sum += c;
-        sum += 3;  // ETX constante
-        sum += 13; // CR
+        sum += ASTMConstants.ETX;
+        sum += ASTMConstants.CR;
         sum %= 256;
         return sum.ToString("X2");
     }
