@@ -24,7 +24,7 @@ namespace ZalneVo.Core.Protocols.ASTM.Drivers
     public class DiasorinXLDriver : IAstmDriver
     {
         private readonly ILogger<DiasorinXLDriver> _logger;
-        private readonly ZalneVo.Core.Services.Unity.UnityQcService? _unityQc;
+        private readonly UnityQcService? _unityQc;
         private readonly IZalneVoRepository _middlewareRepo;
         private readonly ILisRepository _lisRepo;
         private readonly InterfaceConfig _config;
@@ -455,7 +455,7 @@ namespace ZalneVo.Core.Protocols.ASTM.Drivers
                             date = parsed;
                     }
 
-                    _unityQc?.AddQcRecord(new ZalneVo.Core.Services.Unity.UnityQcRecord
+                    _unityQc?.AddQcRecord(new UnityQcRecord
                     {
                         FechaResultado = date,
                         Equipo = analyzer,

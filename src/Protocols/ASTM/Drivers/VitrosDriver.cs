@@ -300,8 +300,7 @@ public class VitrosDriver : IAstmDriver
         var orderSeg = message.Segments.FirstOrDefault(s => s.SegmentType == AstmSegmentType.Order);
         if (orderSeg == null) return string.Empty;
 
-        var raw = GetField(orderSeg, 2).Split('^')[0].Trim();
-        return raw;
+        return GetField(orderSeg, 2).Split('^')[0].Trim();
     }
 
     private string ExtractSampleIdFromQuery(AstmMessage message)

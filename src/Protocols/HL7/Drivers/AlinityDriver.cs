@@ -260,8 +260,7 @@ public class AlinityDriver : IHl7Driver
         // Filtrar homologaciones por sufijo detectado
         var homologations = _suffixResolver.FilterBySuffix(allHomologations, resolution);
 
-        var pendingTests = await ResolvePendingTestsAsync(sampleId, homologations);
-        var testsToSend  = pendingTests;
+        var testsToSend = await ResolvePendingTestsAsync(sampleId, homologations);
 
         // Datos paciente si aplica
         var patient = new PatientInfo();
