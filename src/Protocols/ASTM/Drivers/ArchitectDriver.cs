@@ -64,7 +64,7 @@ public class ArchitectDriver : IAstmDriver
     /// </summary>
     public async Task<List<string>> ProcessMessageAsync(AstmMessage message)
     {
-        // Duck Typing: Inyectar alias al mensaje
+        // Inyectar alias al mensaje
         message.AnalyzerAlias = _config.AnalyzerAlias;
 
         // Guardar mensaje crudo en BD
@@ -194,7 +194,7 @@ public class ArchitectDriver : IAstmDriver
             var testField   = GetField(resultSegment, 2);
             var testCode    = ExtractArchitectTestCode(testField);
             var rawResultValue = GetField(resultSegment, 3);
-            // The numeric value is parsed with the current culture. Text that does not parse
+            // The numeric value is parsed with the invariant culture. Text that does not parse
             // leaves it null, and it is kept only for quantitative tests.
             var numericValue   = TryParseDecimal(rawResultValue);
 
