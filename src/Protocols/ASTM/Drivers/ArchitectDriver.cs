@@ -276,7 +276,7 @@ public class ArchitectDriver : IAstmDriver
                 }
             }
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             // Errors are logged and swallowed, so the caller still returns its empty reply for the
             // message.
